@@ -15,7 +15,7 @@ insert into sy_acr_mem (af_row_id, acr_id, mem_id, mem_name, mem_value1, mem_seq
  ('f000000000000007', '3123fa00e7b08e2B', 'NIN', 'Not in', 'not in', 7),
  ('f000000000000008', '3123fa00e7b08e2B', 'NULL', 'Is empty', 'is null', 8),
  ('f000000000000009', '3123fa00e7b08e2B', 'NNULL', 'Is not empty', 'is not null', 9);
-insert into sy_pgs values ('b000000000000001', 'ps_report', 'report.gif'), ('b000000000000002', 'ps_contacts', 'contacts.gif'), ('b000000000000003', 'ps_users', 'users.gif');
+insert into sy_pgs values ('b000000000000001', 'ps_report', 'report.gif'), ('b000000000000002', 'ps_contacts', null), ('b000000000000003', 'ps_users', null);
 insert into sy_obj values ('c000000000000001', 'contacts', 'Contacts', 'contacts', 1, 'a0000000000000a1'), ('c000000000000002', 'users', 'Users', 'sy_usr', 0, 'a0000000000000a1');
 insert into sy_pg values ('e000000000000001', 'pg_contacts', 'contacts', 'contacts'), ('e000000000000002', 'pg_users', 'users', 'sy_usr');
 insert into sy_pgs_mem values ('b000000000000002', 'pg_contacts', 'contacts'), ('b000000000000003', 'pg_users', 'users');

@@ -8,8 +8,6 @@ using System.Text;
 
 public partial class ReportWizard : System.Web.UI.Page
 {
-    private DataSet dsReport;
-
     private string getOwnerName(string attrib_id, string objName)
     {
         string _strSQL = attrib_id;
@@ -485,7 +483,7 @@ public partial class ReportWizard : System.Web.UI.Page
                     aflist = aflist.TrimEnd(',');
                 }
             }
-            string strsql = "select mem_id,mem_name from sy_acr_mem where acr_id = '1b8bcdd101823723' and mem_value1 = 'true'" + (aflist != "" ? " and mem_value1 not in (" + aflist + ")" : "") + " order by mem_name";
+            string strsql = "select mem_id,mem_name from sy_acr_mem where acr_id = '1b8bcdd101823723' and mem_value1 = 'true'" + (aflist != "" ? " and mem_id not in (" + aflist + ")" : "") + " order by mem_name";
             DataTable dt = objDB.GetDataTable(strsql);
             if (dt != null && dt.Rows.Count > 0)
             {
