@@ -15,7 +15,7 @@
 </head>
 <body>
     <form id="form1" runat="server">
-        <asp:Literal ID="litRows" runat="server" />
+        <asp:Literal ID="litRows" runat="server" EnableViewState="false" />
     </form>
 </body>
 </html>

@@ -184,18 +184,22 @@ public partial class ReportWizard : System.Web.UI.Page
     private void createGroupingForm(int n)
     {
         DropDownList[] lists = { ddlGroup1, ddlGroup2, ddlGroup3 };
+        string fields = string.Join(",", lstSelectedFields1.Items.Cast<ListItem>().Select(li => li.Value).ToArray());
         for (int i = 0; i < lists.Length; i++)
         {
-            string selected = lists[i].SelectedValue;
-            lists[i].Items.Clear();
-            lists[i].Items.Add(new ListItem("", ""));
-            foreach (ListItem li in lstSelectedFields1.Items)
+            if (string.Join(",", lists[i].Items.Cast<ListItem>().Skip(1).Select(li => li.Value).ToArray()) != fields)
             {
-                lists[i].Items.Add(new ListItem(li.Text, li.Value));
-            }
-            if (lists[i].Items.FindByValue(selected) != null)
-            {
-                lists[i].SelectedValue = selected;
+                string selected = lists[i].SelectedValue;
+                lists[i].Items.Clear();
+                lists[i].Items.Add(new ListItem("", ""));
+                foreach (ListItem li in lstSelectedFields1.Items)
+                {
+                    lists[i].Items.Add(new ListItem(li.Text, li.Value));
+                }
+                if (lists[i].Items.FindByValue(selected) != null)
+                {
+                    lists[i].SelectedValue = selected;
+                }
             }
             lists[i].Visible = i < n;
         }
@@ -214,11 +218,12 @@ public partial class ReportWizard : System.Web.UI.Page
                 dtReport.Columns.Add(col);
             }
             List<string> groups = new List<string>();
-            foreach (DropDownList ddl in new DropDownList[] { ddlGroup1, ddlGroup2, ddlGroup3 })
+            DropDownList[] lists = { ddlGroup1, ddlGroup2, ddlGroup3 };
+            for (int i = 0; i < Convert.ToInt32(hiddenGroupCnt.Value); i++)
             {
-                if (ddl.Visible && ddl.SelectedValue != "")
+                if (lists[i].SelectedValue != "")
                 {
-                    groups.Add(ddl.SelectedValue);
+                    groups.Add(lists[i].SelectedValue);
                 }
             }
             dtReport.Rows.Add(txtReportName.Text.Trim(),
@@ -365,6 +370,7 @@ public partial class ReportWizard : System.Web.UI.Page
     protected void wz_Report_CancelButtonClick(object sender, EventArgs e)
     {
         string strDestURL = Navigator.getURL(Request.Url.ToString());
-        Response.Redirect(strDestURL);
+        Response.Redirect(strDestURL, false);
+        Context.ApplicationInstance.CompleteRequest();
     }
 }
