@@ -1,5 +1,8 @@
 using System;
+using System.Configuration;
 using System.IO;
+using System.Linq;
+using System.Net.Configuration;
 using System.Net.Mail;
 
 public class CommonFunctions
@@ -24,7 +27,20 @@ public class CommonFunctions
                 {
                     msg.Attachments.Add(new Attachment(new MemoryStream(attachment), attachmentName));
                 }
-                new SmtpClient().Send(msg);
+                // Mono's SmtpClient does not read the delivery method from the configuration: set it as configured.
+                SmtpSection config = (SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp");
+                SmtpClient client = new SmtpClient();
+                client.DeliveryMethod = config.DeliveryMethod;
+                client.PickupDirectoryLocation = config.SpecifiedPickupDirectory.PickupDirectoryLocation;
+                if (client.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
+                {
+                    // As .NET does, the pickup file names every envelope recipient (Mono's leaves them out, and BCC with them).
+                    foreach (MailAddress address in msg.To.Concat(msg.CC).Concat(msg.Bcc))
+                    {
+                        msg.Headers.Add("X-Receiver", address.Address);
+                    }
+                }
+                client.Send(msg);
             }
             return "success";
         }
