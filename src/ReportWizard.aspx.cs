@@ -355,11 +355,10 @@ public partial class ReportWizard : System.Web.UI.Page
                 Response.ContentType = format == "DOC" ? "application/msword" : "application/vnd.ms-excel";
                 Response.AddHeader("Content-Disposition", "attachment; filename=report." + format.ToLower());
                 Response.BinaryWrite(bytes);
-                Response.End();
+                Response.Flush();
+                Response.SuppressContent = true;
+                Context.ApplicationInstance.CompleteRequest();
             }
-        }
-        catch (System.Threading.ThreadAbortException)
-        {
         }
         catch (Exception ex)
         {

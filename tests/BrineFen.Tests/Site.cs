@@ -196,7 +196,8 @@ public class Browser
     public string Event(string target, string argument = "", Dictionary<string, object> values = null)
     {
         values ??= new();
-        values["__EVENTTARGET"] = target.Contains('$') ? target : Name(target);
+        string link = Regex.Match(Tag(target), "__doPostBack\\(&#39;(.*?)&#39;").Groups[1].Value;
+        values["__EVENTTARGET"] = target.Contains('$') ? target : link != "" ? link : Name(target);
         values["__EVENTARGUMENT"] = argument;
         return Post(values);
     }
