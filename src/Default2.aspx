@@ -1,4 +1,4 @@
-<%@ Page Language="C#" MasterPageFile="~/Site.master" AutoEventWireup="true" Inherits="Default2" ClientIDMode="Static" %>
+<%@ Page Language="C#" MasterPageFile="~/Site.master" AutoEventWireup="true" Inherits="Default2" ClientIDMode="Static" ValidateRequest="false" %>
 <asp:Content ID="Content1" ContentPlaceHolderID="ContentPlaceHolder3" runat="server">
     <script type="text/javascript" src="Scripts/email.js"></script>
     <asp:Label ID="lblmessage" runat="server" />

@@ -129,7 +129,10 @@ public class Browser
     }
 
     /// <summary>The tag of the element with this id.</summary>
-    public string Tag(string id) => Regex.Match(Html, "<[a-z]+[^<]*?\\sid=\"" + id + "\"[^<]*?>").Value;
+    public string Tag(string id) => Regex.Match(Html, "<[a-z]+" + Attrs + "?\\sid=\"" + id + "\"" + Attrs + ">").Value;
+
+    /// <summary>A tag's attributes, whose quoted values may hold '>'.</summary>
+    const string Attrs = "(?:[^>\"]|\"[^\"]*\")*";
 
     /// <summary>The inner HTML of the element with this id (a label).</summary>
     public string Text(string id) => Regex.Match(Html, "\\sid=\"" + id + "\"[^>]*>(.*?)</span>", RegexOptions.Singleline).Groups[1].Value;
@@ -152,7 +155,7 @@ public class Browser
     public string Post(Dictionary<string, object> values, (string Name, byte[] Bytes)? file = null)
     {
         var fields = new List<(string, string)>();
-        foreach (Match m in Regex.Matches(Html, "<(input|select|textarea)\\b[^<]*?>"))
+        foreach (Match m in Regex.Matches(Html, "<(input|select|textarea)\\b" + Attrs + ">"))
         {
             string tag = m.Value, name = Attr(tag, "name"), type = Attr(tag, "type") ?? "text";
             if (name == null || type == "submit" || type == "image" || type == "file" || tag.Contains("disabled=")) continue;
@@ -166,8 +169,13 @@ public class Browser
             fields.RemoveAll(f => f.Item1 == name);
             foreach (string v in value as string[] ?? new[] { (string)value }) fields.Add((name, v));
         }
-        foreach (var (name, value) in fields) form.Add(new StringContent(value), name);
-        foreach (Match m in Regex.Matches(Html, "<input[^<]*type=\"file\"[^<]*>"))
+        foreach (var (name, value) in fields)
+        {
+            var part = new StringContent(value);
+            part.Headers.ContentType = null;
+            form.Add(part, name);
+        }
+        foreach (Match m in Regex.Matches(Html, "<input" + Attrs + "?type=\"file\"" + Attrs + ">"))
         {
             var part = new ByteArrayContent(file?.Bytes ?? new byte[0]);
             part.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") { Name = "\"" + Attr(m.Value, "name") + "\"", FileName = "\"" + (file?.Name ?? "") + "\"" };
