@@ -1396,7 +1396,7 @@ public partial class Default2 : System.Web.UI.Page
             string strlabel = txtRelatedTo.Text;
             if (strlabel.Contains(":"))
             {
-                string newlabel = strlabel.Substring(0, strlabel.IndexOf(":"));
+                string newlabel = strlabel.Substring(0, strlabel.IndexOf(":")).TrimEnd();
                 txtRelatedTo.Text = newlabel + " : " + txtTo.Text;
             }
         }

@@ -17,7 +17,7 @@ function ShowHidePanel(table, link, label, field) {
 function UpdateRelatedTo() {
     var related = document.getElementById('txtRelatedTo');
     if (related.value.indexOf(':') > -1) {
-        related.value = related.value.substring(0, related.value.indexOf(':')) + ' : ' + document.getElementById('txtTo').value;
+        related.value = related.value.substring(0, related.value.indexOf(':')).replace(/\s+$/, '') + ' : ' + document.getElementById('txtTo').value;
     }
 }
 
