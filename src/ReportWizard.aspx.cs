@@ -50,6 +50,22 @@ public partial class ReportWizard : System.Web.UI.Page
         set { ViewState["IsEdit"] = value; }
     }
 
+    /// <summary>
+    /// The group-by lists, in order.
+    /// </summary>
+    DropDownList[] GroupLists
+    {
+        get { return new DropDownList[] { ddlGroup1, ddlGroup2, ddlGroup3 }; }
+    }
+
+    /// <summary>
+    /// The ids of the chosen fields, comma-separated.
+    /// </summary>
+    private string SelectedFields()
+    {
+        return string.Join(",", lstSelectedFields1.Items.Cast<ListItem>().Select(li => li.Value).ToArray());
+    }
+
     protected void Page_Load(object sender, EventArgs e)
     {
         security objSecurity = new security();
@@ -118,7 +134,7 @@ public partial class ReportWizard : System.Web.UI.Page
         string[] groups = dr["group_fields"].ToString().Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
         hiddenGroupCnt.Value = Math.Max(groups.Length, 1).ToString();
         createGroupingForm(Convert.ToInt32(hiddenGroupCnt.Value));
-        DropDownList[] lists = { ddlGroup1, ddlGroup2, ddlGroup3 };
+        DropDownList[] lists = GroupLists;
         for (int i = 0; i < groups.Length && i < lists.Length; i++)
         {
             lists[i].SelectedValue = groups[i];
@@ -183,8 +199,8 @@ public partial class ReportWizard : System.Web.UI.Page
     /// </summary>
     private void createGroupingForm(int n)
     {
-        DropDownList[] lists = { ddlGroup1, ddlGroup2, ddlGroup3 };
-        string fields = string.Join(",", lstSelectedFields1.Items.Cast<ListItem>().Select(li => li.Value).ToArray());
+        DropDownList[] lists = GroupLists;
+        string fields = SelectedFields();
         for (int i = 0; i < lists.Length; i++)
         {
             if (string.Join(",", lists[i].Items.Cast<ListItem>().Skip(1).Select(li => li.Value).ToArray()) != fields)
@@ -218,7 +234,7 @@ public partial class ReportWizard : System.Web.UI.Page
                 dtReport.Columns.Add(col);
             }
             List<string> groups = new List<string>();
-            DropDownList[] lists = { ddlGroup1, ddlGroup2, ddlGroup3 };
+            DropDownList[] lists = GroupLists;
             for (int i = 0; i < Convert.ToInt32(hiddenGroupCnt.Value); i++)
             {
                 if (lists[i].SelectedValue != "")
@@ -228,7 +244,7 @@ public partial class ReportWizard : System.Web.UI.Page
             }
             dtReport.Rows.Add(txtReportName.Text.Trim(),
                 cmbObjects.SelectedValue.Substring(cmbObjects.SelectedValue.IndexOf("@") + 1),
-                string.Join(",", lstSelectedFields1.Items.Cast<ListItem>().Select(li => li.Value).ToArray()),
+                SelectedFields(),
                 string.Join(",", groups.ToArray()),
                 txtFilterGrouping.Text.Trim(),
                 owner_id.Value);
