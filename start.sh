@@ -23,7 +23,7 @@ for f in "$top"/src/*; do
     [ "$(basename "$f")" = Web.config ] || ln -sfn "$f" "$RUN/www/"
 done
 sed -e "s|@SQL_PORT@|$SQL_PORT|" -e "s|@MAIL_DIR@|$MAIL|" -e "s|@LOG_FILE@|$RUN/brinefen.log|" "$top/src/Web.config" > "$RUN/www/Web.config"
-sed -e "s|@RUN@|$RUN|g" -e "s|@PORT@|$PORT|" -e "s|@FCGI_PORT@|$FCGI_PORT|" "$top/nginx.conf" > "$RUN/nginx.conf"
+sed -e "s|@RUN@|$RUN|g" -e "s|@USER@|$(id -un) $(id -gn)|" -e "s|@PORT@|$PORT|" -e "s|@FCGI_PORT@|$FCGI_PORT|" "$top/nginx.conf" > "$RUN/nginx.conf"
 
 pids=()
 stop() { kill "${pids[@]}" 2>/dev/null || true; wait 2>/dev/null || true; }
