@@ -34,7 +34,12 @@ public class CommonFunctions
                 client.PickupDirectoryLocation = config.SpecifiedPickupDirectory.PickupDirectoryLocation;
                 if (client.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
                 {
-                    // As .NET does, the pickup file names every envelope recipient (Mono's leaves them out, and BCC with them).
+                    // As .NET does, a message without recipients is refused (Mono writes it), and the pickup file names every
+                    // envelope recipient (Mono's leaves them out, and BCC with them).
+                    if (msg.To.Count + msg.CC.Count + msg.Bcc.Count == 0)
+                    {
+                        throw new InvalidOperationException("A recipient must be specified.");
+                    }
                     foreach (MailAddress address in msg.To.Concat(msg.CC).Concat(msg.Bcc))
                     {
                         msg.Headers.Add("X-Receiver", address.Address);

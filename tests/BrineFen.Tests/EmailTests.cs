@@ -91,6 +91,11 @@ public class EmailTests(SiteFixture site)
         Assert.Contains("mbErrorMessage", b.Text("lblmessage"));
         Assert.DoesNotContain("Mail sent Successfully", b.Text("lblmessage"));
         Assert.Null(site.Mail(failing));
+
+        string empty = "Empty " + Unique();
+        b.Click("btnSend", new() { ["txtTo"] = "", ["txtCC"] = "", ["txtBCC"] = "", ["txtSubject"] = empty });
+        Assert.Contains("Error: A recipient must be specified.", b.Text("lblmessage"));
+        Assert.Null(site.Mail(empty));
     }
 
     [Fact]
