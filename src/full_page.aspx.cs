@@ -814,6 +814,7 @@ public partial class ReportWizard : System.Web.UI.Page
                     {
                         rtnWhrCond = "[" + sTableName + "].[" + drRptSrcCtrl["control_id"].ToString().Replace("'", "''") + "] " + drRptSrcCnd["mem_value1"].ToString() + " '" + sVal.Replace("'", "''") + "' or [" + sTableName + "].[" + drRptSrcCtrl["control_id"].ToString().Replace("'", "''") + "] is null";
                     }
+                    rtnWhrCond = "(" + rtnWhrCond + ")";
                     break;
                 case "IN":
                     if (arrSearch.Count > 0)

@@ -7,7 +7,7 @@ namespace BrineFen.Tests;
 public class ReportTests(SiteFixture site)
 {
     const string Wizard = "ReportWizard_New.aspx?mn=45&pgs_id=ps_report";
-    const string Name = "d000000000000001", City = "d000000000000003";
+    const string Name = "d000000000000001", Email = "d000000000000002", City = "d000000000000003";
     const string Menu = "ctl00$ContentPlaceHolder3$wz_Report$mnuOptions";
 
     static string Unique() => Guid.NewGuid().ToString("N").Substring(0, 10);
@@ -138,6 +138,14 @@ public class ReportTests(SiteFixture site)
         Step(b, 6);
         b.Click("btnPreview");
         Assert.Equal(new[] { tag + "P3|" }, ReportRows(b.Html));
+
+        // "Not equal to" (true for an empty city too) is one term of the grouping.
+        site.Exec("update contacts set email = 'p@example.org' where af_row_id in (@p0 || '1', @p0 || '2', @p0 || '3')", tag);
+        Step(b, 3);
+        b.Click("StepNextButton", new() { ["hfFilterTable"] = Filter("City", City, "NEQ", tag + "O") + "," + Filter("E-mail", Email, "NNULL", "") + "," + Filter("Name", Name, "IN", tag + "P1|" + tag + "P2|" + tag + "P3|" + tag + "P5|"), ["txtFilterGrouping"] = "1 and 2 and 3" });
+        Step(b, 6);
+        b.Click("btnPreview");
+        Assert.Equal(new[] { tag + "P3|", tag + "P2|" + tag + "B" }, ReportRows(b.Html));
     }
 
     [Fact]
