@@ -18,7 +18,6 @@ dotnet build -nologo -v q "$top/stubs/SqlServer/SqlServer.csproj" -o "$RUN/sqlse
 
 # The web root of this run: src/ linked in, with its own Web.config.
 mkdir -p "$RUN/www" "$RUN/tmp" "$MAIL"
-chmod 777 "$RUN/tmp"
 for f in "$top"/src/*; do
     [ "$(basename "$f")" = Web.config ] || ln -sfn "$f" "$RUN/www/"
 done
