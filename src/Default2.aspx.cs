@@ -29,7 +29,8 @@ public partial class Default2 : System.Web.UI.Page
 
     protected void Page_PreInit(object sender, EventArgs e)
     {
-        Theme = Session["Theme"].ToString();
+        if (Session["Theme"] != null)
+            Theme = Session["Theme"].ToString();
         Title = "BrineFen";
     }
     protected void Page_Load(object sender, EventArgs e)
@@ -733,7 +734,7 @@ public partial class Default2 : System.Web.UI.Page
                 FileUpload1.PostedFile.InputStream.Read(imgbyte, 0, filelength);
                 string strsql = "insert into [sy_documents] ([name],[description],[file_type],[file_size],[file_name],[download_url],[af_row_id],[created_by],[created_at],[modified_at],[modified_by],[fileContent],[owner_id],[related_af_row_id]) values ('" +
                     txtSubject.Text.Replace("'", "''") + "','Email Attachment','" + getMimeType(System.IO.Path.GetExtension(FileUpload1.PostedFile.FileName)).Replace("'", "''") + "'," + filelength + ",'" +
-                    System.IO.Path.GetFileName(FileUpload1.PostedFile.FileName).Replace("'", "''") + "','<a href=''documents.aspx?file=" + af_row_id + "''>" + Path.GetFileName(FileUpload1.PostedFile.FileName).Replace("'", "''") + "</a>','" + af_row_id + "','" +
+                    System.IO.Path.GetFileName(FileUpload1.PostedFile.FileName).Replace("'", "''") + "','<a href=''documents.aspx?file=" + af_row_id + "''>" + HttpUtility.HtmlEncode(Path.GetFileName(FileUpload1.PostedFile.FileName)).Replace("'", "''") + "</a>','" + af_row_id + "','" +
                     Session["user_afrowid"].ToString() + "','" + DateTime.UtcNow + "','" + DateTime.UtcNow + "','" + Session["user_afrowid"].ToString() + "',@pcont,'" + Session["user_afrowid"].ToString() + "','" + related_af_row_id.Replace("'", "''") + "')";
                 SqlCommand cmd = new SqlCommand(strsql);
                 SqlParameter pmtr = new SqlParameter("@pcont", SqlDbType.VarBinary, filelength);

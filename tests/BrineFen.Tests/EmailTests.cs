@@ -111,7 +111,7 @@ public class EmailTests(SiteFixture site)
         Assert.Null(site.Mail(subject));
 
         byte[] bytes = Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray();
-        b.Click("btnSend", new() { ["txtTo"] = "Grace Hopper", ["txtSubject"] = subject }, ("minutes.bin", bytes));
+        b.Click("btnSend", new() { ["txtTo"] = "Grace Hopper", ["txtSubject"] = subject }, ("R&D minutes.bin", bytes));
         Assert.Contains("Mail sent Successfully", b.Text("lblmessage"));
         Assert.Contains("disabled", b.Tag("btnSend"));
         Assert.Contains("disabled", b.Tag("btnSendTop"));
@@ -121,7 +121,9 @@ public class EmailTests(SiteFixture site)
         var note = site.Rows("select title, notes from sy_notes where related_af_row_id = @p0", contact).Single();
         Assert.Equal(subject + " [Email]", note[0]);
         Assert.Contains("To : Grace Hopper<grace@example.org>", note[1].ToString());
-        Assert.Equal(bytes, (byte[])site.Rows("select fileContent from sy_documents where related_af_row_id = @p0", contact).Single()[0]);
+        var document = site.Rows("select fileContent, download_url from sy_documents where related_af_row_id = @p0", contact).Single();
+        Assert.Equal(bytes, (byte[])document[0]);
+        Assert.EndsWith(">R&amp;D minutes.bin</a>", document[1].ToString());
 
         b.Click("btnSend", new() { ["txtTo"] = "Grace Hopper", ["txtSubject"] = subject + " again" });
         Assert.Equal(2L, site.Rows("select email_attempts from sy_emails where owner_id = @p0", rowId).Single()[0]);

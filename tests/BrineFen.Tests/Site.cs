@@ -97,6 +97,7 @@ public class SiteCollection : ICollectionFixture<SiteFixture> { }
 public class Browser
 {
     readonly HttpClient http;
+    readonly CookieContainer cookies = new();
     public string Html { get; private set; }
     public Uri Url { get; private set; }
     public HttpResponseMessage Response { get; private set; }
@@ -104,10 +105,16 @@ public class Browser
 
     public Browser(int port)
     {
-        http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri("http://127.0.0.1:" + port + "/") };
+        http = new HttpClient(new HttpClientHandler { CookieContainer = cookies }) { BaseAddress = new Uri("http://127.0.0.1:" + port + "/") };
     }
 
     public string Get(string path) => Load(http.GetAsync(path).Result);
+
+    /// <summary>Drops the session cookie, as when the session has expired; the login cookie stays.</summary>
+    public void EndSession()
+    {
+        foreach (Cookie c in cookies.GetAllCookies().Where(c => c.Name == "ASP.NET_SessionId")) c.Expired = true;
+    }
 
     string Load(HttpResponseMessage response)
     {

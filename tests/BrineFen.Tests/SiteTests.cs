@@ -32,6 +32,11 @@ public class SiteTests(SiteFixture site)
             var b = new Browser(SiteFixture.Port);
             b.Get(page);
             Assert.EndsWith("/Login.aspx", b.Url.AbsolutePath);
+
+            b = site.Login();
+            b.EndSession();
+            b.Get(page);
+            Assert.EndsWith("/Login.aspx", b.Url.AbsolutePath);
         }
     }
 }
