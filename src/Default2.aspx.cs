@@ -74,7 +74,7 @@ public partial class Default2 : System.Web.UI.Page
         {
             if (Request.QueryString["PK"] != null)
             {
-                if (Request.QueryString["pgs_id"] != null)
+                if (Request.QueryString["pgs_id"] != null && Request.QueryString["CnID"] != null)
                 {
                     string pk = Request.QueryString["PK"].ToString();
                     string pagesetid = Request.QueryString["pgs_id"].ToString();
@@ -274,6 +274,7 @@ public partial class Default2 : System.Web.UI.Page
         string errormsg = "";
         string strmsg = "";
         string strBCC = "";
+        bool boolLogged = false;
         try
         {
             if (CheckIfBCCExists())
@@ -312,7 +313,7 @@ public partial class Default2 : System.Web.UI.Page
                         if (ValidateEmailID(firstfield, tablename))
                         {
                             UpdateRelatedTo();
-                            LogEmail(FileUpload1.FileName,af_row_id,strBCC);
+                            boolLogged = LogEmail(FileUpload1.FileName,af_row_id,strBCC);
                             byte[] btAttachment = ConvertAttachmentToByte(FileUpload1);
                             CommonFunctions objCommon = new CommonFunctions();
                             string strToaddress = txtTo.Text + "<" + hfTo.Value + ">";
@@ -365,7 +366,8 @@ public partial class Default2 : System.Web.UI.Page
         }
         finally
         {
-            UpdateEmailLog(af_row_id, strstatus, errormsg);
+            if (boolLogged)
+                UpdateEmailLog(af_row_id, strstatus, errormsg);
             ReEnablePanels();
         }
 
