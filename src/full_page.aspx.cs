@@ -189,7 +189,7 @@ public partial class ReportWizard : System.Web.UI.Page
             {
                 if (!qry.StartsWith("or"))
                 {
-                    sqry = sqry + " and " + qry;
+                    sqry = (sqry.Trim() != "" ? sqry + " and " : "") + qry;
                 }
                 else
                 {
@@ -200,14 +200,14 @@ public partial class ReportWizard : System.Web.UI.Page
             {
                 if (sqry.Trim() != "")
                 {
-                    sql = sql.Replace("order by", "where " + sqry + " or object_id in (select object_id from sy_report_obj where rpt_id = (select report_id from sy_report_acc where role_id = '" + HttpContext.Current.Session["roleid"] + "' and is_accessible = 1)) order by");
+                    sql = sql.Replace("order by", "where " + sqry + " or object_id in (select object_id from sy_report_obj where rpt_id in (select report_id from sy_report_acc where role_id = '" + HttpContext.Current.Session["roleid"] + "' and is_accessible = 1)) order by");
                 }
             }
             else
             {
                 if (sqry.Trim() != "")
                 {
-                    sql += " where " + sqry + " or object_id in (select object_id from sy_report_obj where rpt_id = (select report_id from sy_report_acc where role_id = '" + HttpContext.Current.Session["roleid"] + "' and is_accessible = 1))";
+                    sql += " where " + sqry + " or object_id in (select object_id from sy_report_obj where rpt_id in (select report_id from sy_report_acc where role_id = '" + HttpContext.Current.Session["roleid"] + "' and is_accessible = 1))";
                 }
             }
         }
@@ -229,7 +229,11 @@ public partial class ReportWizard : System.Web.UI.Page
             }
             objSecurity = null;
         }
-        catch { }
+        catch
+        {
+            txt_owner_id.Enabled = false;
+            imgsearch.Visible = false;
+        }
     }
 
     protected void StartNextButton_Click(object sender, System.EventArgs e)

@@ -53,6 +53,19 @@ public class ReportTests(SiteFixture site)
         Assert.Equal(clerk, b.Value("txt_owner_id"));
         Assert.Contains("disabled", b.Tag("txt_owner_id"));
         Assert.Equal("", b.Tag("imgsearch"));
+
+        // Without the page set the right cannot be checked, and the owner stays fixed.
+        b.Get("ReportWizard_New.aspx?mn=45");
+        Step(b, 4);
+        Assert.Contains("disabled", b.Tag("txt_owner_id"));
+
+        // A role with access to two reports is offered the objects of both.
+        string role = "r" + Unique(), reader = "r" + Unique();
+        site.Exec("insert into sy_report_acc values (@p0 || 'a', @p1, 1), (@p0 || 'b', @p1, 1); insert into sy_report_obj values (@p0 || 'a', 'users'), (@p0 || 'b', 'contacts')", Unique(), role);
+        site.AddUser(reader, role);
+        b = site.Login(reader, "pw");
+        b.Get(Wizard);
+        Assert.Equal(new[] { "", "Contacts", "Users" }, Texts(b, "cmbObjects"));
     }
 
     [Fact]
