@@ -588,7 +588,8 @@ public partial class ReportWizard : System.Web.UI.Page
                 int sno = 0;
                 foreach (DataRow drAdd in dtIncomingFilter.Rows)
                 {
-                    ctrltype = this.dsRptSrcFlt.Tables[0].Select("af_row_id='" + drAdd["fldid"].ToString().Replace("'", "''") + "'")[0]["control_attrib_type"].ToString();
+                    DataRow[] drCtrl = this.dsRptSrcFlt.Tables[0].Select("af_row_id='" + drAdd["fldid"].ToString().Replace("'", "''") + "'");
+                    ctrltype = drCtrl.Length > 0 ? drCtrl[0]["control_attrib_type"].ToString() : "";
                     isDate = (ctrltype == "DA" || ctrltype == "DT");
                     DataRow[] foundExist = dtTemp.Select("field='" + drAdd["fldid"].ToString().Replace("'", "''") + "' and condition='" + drAdd["cndid"].ToString() + "' and field_value='" + drAdd["val"].ToString().Replace("'", "''") + "'");
                     if (foundExist.Length > 0)
@@ -621,7 +622,8 @@ public partial class ReportWizard : System.Web.UI.Page
                     int sno = 0;
                     foreach (DataRow drAdd in dtIncomingFilter.Rows)
                     {
-                        ctrltype = this.dsRptSrcFlt.Tables[0].Select("af_row_id='" + drAdd["fldid"].ToString().Replace("'", "''") + "'")[0]["control_attrib_type"].ToString();
+                        DataRow[] drCtrl = this.dsRptSrcFlt.Tables[0].Select("af_row_id='" + drAdd["fldid"].ToString().Replace("'", "''") + "'");
+                        ctrltype = drCtrl.Length > 0 ? drCtrl[0]["control_attrib_type"].ToString() : "";
                         isDate = (ctrltype == "DA" || ctrltype == "DT");
                         DataRow drAdd1 = dt.NewRow();
                         sno++;
@@ -703,14 +705,19 @@ public partial class ReportWizard : System.Web.UI.Page
                     DataRow[] drCnd = this.dsRptSrcFlt.Tables[1].Select("mem_id='" + dr["condition"].ToString() + "'");
                     sbQuery.Append("{\"fld\":\"" + drFlds[0]["control_name"].ToString() + "\""
                                  + ",\"fldid\":\"" + dr["field"].ToString() + "\""
-                                 + ",\"cnd\":\"" + drCnd[0]["mem_name"].ToString() + "\""
+                                 + ",\"cnd\":\"" + (drCnd.Length > 0 ? drCnd[0]["mem_name"].ToString() : dr["condition"].ToString()) + "\""
                                  + ",\"cndid\":\"" + dr["condition"].ToString() + "\""
                                  + ",\"txt\":\"" + objSec.encodeForJs(strField) + "\""
                                  + ",\"val\":\"" + objSec.encodeForJs(dr["field_value"].ToString()) + "\"}" + ",");
                 }
                 else
                 {
-                    return "";
+                    sbQuery.Append("{\"fld\":\"" + objSec.encodeForJs(dr["field"].ToString()) + "\""
+                                 + ",\"fldid\":\"" + dr["field"].ToString() + "\""
+                                 + ",\"cnd\":\"" + dr["condition"].ToString() + "\""
+                                 + ",\"cndid\":\"" + dr["condition"].ToString() + "\""
+                                 + ",\"txt\":\"" + objSec.encodeForJs(strField) + "\""
+                                 + ",\"val\":\"" + objSec.encodeForJs(dr["field_value"].ToString()) + "\"}" + ",");
                 }
             }
         }
@@ -857,7 +864,7 @@ public partial class ReportWizard : System.Web.UI.Page
                         {
                             rtnWhrCond += "[" + sTableName + "].[" + drRptSrcCtrl["control_id"].ToString().Replace("'", "''") + "] " + drRptSrcCnd["mem_value1"].ToString() + " '" + strVal.Replace("'", "''") + "' or ";
                         }
-                        rtnWhrCond = rtnWhrCond.Substring(0, rtnWhrCond.Length - 4);
+                        rtnWhrCond = "(" + rtnWhrCond.Substring(0, rtnWhrCond.Length - 4) + ")";
                     }
                     else
                     {

@@ -159,6 +159,13 @@ public class ReportTests(SiteFixture site)
         Step(b, 6);
         b.Click("btnPreview");
         Assert.Equal(new[] { tag + "P3|", tag + "P2|" + tag + "B" }, ReportRows(b.Html));
+
+        // So is "Equals" with several values.
+        Step(b, 3);
+        b.Click("StepNextButton", new() { ["hfFilterTable"] = Filter("Name", Name, "EQ", tag + "P1") + "," + Filter("City", City, "EQ", tag + "O|" + tag + "B|"), ["txtFilterGrouping"] = "1 and 2" });
+        Step(b, 6);
+        b.Click("btnPreview");
+        Assert.Equal(new[] { tag + "P1|" + tag + "O" }, ReportRows(b.Html));
     }
 
     [Fact]
@@ -197,6 +204,17 @@ public class ReportTests(SiteFixture site)
 
         b.Get(Wizard + "&PK=" + id + "&vmode=1");
         Assert.Equal(new[] { "Ada Lovelace|London" }, ReportRows(b.Html));
+
+        // A filter on a field the object no longer has is kept, and the report does not run without it.
+        const string Gone = "d0000000000000ff";
+        site.Exec("insert into report_source_filter values (@p0, 2, @p1, 'EQ', 'x', 'contacts'); update sy_report set source_filter_grouping = '1 and 2' where af_row_id = @p0", id, Gone);
+        b.Get(Wizard + "&PK=" + id);
+        Assert.Contains(Gone, b.Value("hfFilterTable"));
+        Step(b, 5);
+        b.Event(Menu, "0");
+        Assert.Equal(new object[] { City, Gone }, site.Rows("select field from report_source_filter where report_id = @p0 order by sequence", id).Select(r => r[0]));
+        b.Get(Wizard + "&PK=" + id + "&vmode=1");
+        Assert.Empty(ReportRows(b.Html));
     }
 
     [Fact]
